@@ -8,7 +8,7 @@ namespace FormulaTracerVSTO.Licensing
 {
     public static class AuthStorage
     {
-        private static string FilePath
+        internal static string FilePath
         {
             get
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -31,6 +32,13 @@ namespace FormulaTracerVSTO.Licensing
     public static class GumroadApi
     {
         /// <summary>
+        /// The verification address: the LicenseServerUrl setting of the program that loads the
+        /// add-in, else the service's own.
+        /// </summary>
+        private static string VerifyUrl =>
+            ConfigurationManager.AppSettings["LicenseServerUrl"] ?? "https://api.gumroad.com/v2/licenses/verify";
+
+        /// <summary>
         /// When incrementUsesCount is true, each call counts as one more use of the key on the
         /// service.
         /// </summary>
@@ -56,7 +64,7 @@ namespace FormulaTracerVSTO.Licensing
                     // UploadValues blocks, so it runs on a worker thread to keep the calling UI
                     // thread responsive.
                     var result = await Task.Run(() =>
-                        client.UploadValues("https://api.gumroad.com/v2/licenses/verify", "POST", values));
+                        client.UploadValues(VerifyUrl, "POST", values));
                     var json = Encoding.UTF8.GetString(result);
                     return JsonConvert.DeserializeObject<GumroadResponse>(json);
                 }

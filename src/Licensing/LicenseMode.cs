@@ -1,0 +1,11 @@
+namespace FormulaTracerVSTO.Licensing
+{
+    public enum LicenseMode
+    {
+        None,
+        TrialActive,
+        TrialExpired,
+        TrialLocked,
+        Full
+    }
+}
