@@ -20,7 +20,7 @@ namespace ExcelHost
 
         private readonly Excel.Application _app;
         private readonly DataGridView _grid = new DataGridView();
-        private readonly TabControl _tabs = new TabControl();
+        private readonly ToolStrip _tabs = new ToolStrip { Dock = DockStyle.Bottom, GripStyle = ToolStripGripStyle.Hidden };
         private readonly Label _formulaBar = new Label();
         private readonly Timer _refresh = new Timer { Interval = 300 };
         private Excel.Worksheet _shownSheet;
@@ -45,16 +45,17 @@ namespace ExcelHost
             _formulaBar.TextAlign = ContentAlignment.MiddleLeft;
             _formulaBar.BorderStyle = BorderStyle.FixedSingle;
 
+            // Sheet tabs are tool strip buttons, which never take the focus from the add-in's forms.
             foreach (Excel.Worksheet sheet in app.ActiveWorkbook.Worksheets)
-                _tabs.TabPages.Add(new TabPage(sheet.Name) { Tag = sheet });
-            _tabs.Dock = DockStyle.Bottom;
-            _tabs.Height = 26;
-            _tabs.SelectedIndexChanged += (s, e) =>
             {
-                if (!_syncing)
-                    ((Excel.Worksheet)_tabs.SelectedTab.Tag).Activate();
-                ShowActiveSheet();
-            };
+                var tab = new ToolStripButton(sheet.Name) { Tag = sheet };
+                tab.Click += (s, e) =>
+                {
+                    ((Excel.Worksheet)tab.Tag).Activate();
+                    ShowActiveSheet();
+                };
+                _tabs.Items.Add(tab);
+            }
 
             SetUpGrid();
             Controls.Add(_grid);
@@ -160,9 +161,8 @@ namespace ExcelHost
         private void ShowActiveSheet()
         {
             _shownSheet = Sheet;
-            _syncing = true;
-            _tabs.SelectedIndex = _shownSheet.Index - 1;
-            _syncing = false;
+            foreach (ToolStripButton tab in _tabs.Items)
+                tab.Checked = tab.Tag == _shownSheet;
             ShowSelection(_shownSheet.Selection);
             _grid.Invalidate();
         }
