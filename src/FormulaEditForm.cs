@@ -107,6 +107,43 @@ namespace FormulaTracerVSTO
         private bool isClick = false;
         public string lbltext = null;
         private bool _precedentsShown = false;
+        private Excel.Workbook _workbook;   // Workbook whose selection changes are written while pointing
+
+        public FormulaEditForm()
+        {
+            InitializeComponent();
+
+            // One colour per depth, cycled; brackets of a pair share theirs.
+            ParenColors = new[] { Color.Blue, Color.ForestGreen, Color.DarkOrange, Color.Purple, Color.Teal, Color.DarkRed };
+            _colorTimer = new Timer { Interval = 50 };
+            _colorTimer.Tick += ColorTimer_Tick;
+            _arrowTimer = new Timer { Interval = 300 };
+            _arrowTimer.Tick += ArrowTimer_Tick;
+
+            // Lets the form see Escape before the formula box does.
+            KeyPreview = true;
+            this.KeyDown += FormulaEditForm_KeyDown;
+            rtbFormula.KeyPress += rtbFormula_KeyPress;
+            rtbFormula.MouseDown += rtbFormula_MouseDown;
+            this.Activated += Form_Activated;
+            this.Deactivate += Form_Deactivate;
+
+            _workbook = Globals.ThisAddIn.Application.ActiveWorkbook;
+            _workbook.SheetSelectionChange += ActiveWorkbook_SheetSelectionChange;
+        }
+
+        /// <summary>
+        /// However the form closes (Save, Cancel, Escape or the window's box), the cell gets its
+        /// content back unless saved, loses the orange border and the arrows, and pointing stops.
+        /// </summary>
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            FormulaEditForm_FormClosed();
+            RestoreCellHighlight();
+            ClearPrecedentArrows();
+            _workbook.SheetSelectionChange -= ActiveWorkbook_SheetSelectionChange;
+            base.OnFormClosed(e);
+        }
 
         private void Form_Activated(object sender, EventArgs e)
         {
@@ -141,6 +178,15 @@ namespace FormulaTracerVSTO
             if (!_arrowDirty) return;
 
             _arrowDirty = false;
+
+            // The cell's arrows follow the references being typed, redrawn only when their set
+            // changes.
+            string signature = BuildAddressSignature();
+            if (signature != _lastAddressSignature)
+            {
+                _lastAddressSignature = signature;
+                ApplyEditingDummyFormula();
+            }
         }
 
         private FormulaEditForm.AddressInfo getBestMatchAddress(int charIndex)
