@@ -43,6 +43,8 @@ namespace Tests
             }
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
                 form.Dispose();
+            // As on Excel's UI thread, awaits in the add-in come back through the message loop.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             FreshLicense(trial);
             var book = new XLWorkbook();
             book.Worksheets.Add("Sheet1");
@@ -123,7 +125,8 @@ namespace Tests
                 {
                     before.Add(form);
                     seen.Add(form.GetType().Name.Contains("MessageBox") ? MessageText(form) : form.Text);
-                    answer(form);
+                    // Answered after the tick, so a dialog that the answer opens is seen too.
+                    form.BeginInvoke((Action)(() => answer(form)));
                 }
             };
             timer.Start();

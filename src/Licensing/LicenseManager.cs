@@ -31,7 +31,7 @@ namespace FormulaTracerVSTO.Licensing
             public DateTime StartUtc { get; set; }
         }
 
-        private static string TrialPath =>
+        internal static string TrialPath =>
             Path.Combine(Path.GetDirectoryName(AuthStorage.FilePath), "trial.dat");
 
         private static string MachineId => Environment.MachineName;
