@@ -126,7 +126,11 @@ namespace Tests
                     before.Add(form);
                     seen.Add(form.GetType().Name.Contains("MessageBox") ? MessageText(form) : form.Text);
                     // Answered after the tick, so a dialog that the answer opens is seen too.
-                    form.BeginInvoke((Action)(() => answer(form)));
+                    form.BeginInvoke((Action)(() =>
+                    {
+                        if (!form.IsDisposed)
+                            answer(form);
+                    }));
                 }
             };
             timer.Start();
