@@ -337,6 +337,13 @@ namespace FormulaTracerVSTO
                 e.Handled = true;
                 e.SuppressKeyPress = true;
             }
+            // Enter navigates, as a double-click does.
+            if (e.KeyCode == Keys.Enter)
+            {
+                GoToLocation(listBookmarks);
+                e.Handled = true;
+                e.SuppressKeyPress = true;
+            }
             // A plain A with no modifier adds the current selection.
             if (e.KeyCode == Keys.A)
             {
