@@ -20,7 +20,7 @@ namespace ExcelHost
 
         private readonly Excel.Application _app;
         private readonly DataGridView _grid = new DataGridView();
-        private readonly ToolStrip _tabs = new ToolStrip { Dock = DockStyle.Bottom, GripStyle = ToolStripGripStyle.Hidden };
+        private readonly FlowLayoutPanel _tabs = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 26 };
         private readonly Label _formulaBar = new Label();
         private readonly Timer _refresh = new Timer { Interval = 300 };
         private Excel.Worksheet _shownSheet;
@@ -45,16 +45,16 @@ namespace ExcelHost
             _formulaBar.TextAlign = ContentAlignment.MiddleLeft;
             _formulaBar.BorderStyle = BorderStyle.FixedSingle;
 
-            // Sheet tabs are tool strip buttons, which never take the focus from the add-in's forms.
+            // Sheet tabs are labels, which never take the keyboard from the add-in's forms.
             foreach (Excel.Worksheet sheet in app.ActiveWorkbook.Worksheets)
             {
-                var tab = new ToolStripButton(sheet.Name) { Tag = sheet };
+                var tab = new Label { Text = sheet.Name, Tag = sheet, AutoSize = true, BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(6, 3, 6, 3) };
                 tab.Click += (s, e) =>
                 {
                     ((Excel.Worksheet)tab.Tag).Activate();
                     ShowActiveSheet();
                 };
-                _tabs.Items.Add(tab);
+                _tabs.Controls.Add(tab);
             }
 
             SetUpGrid();
@@ -161,8 +161,8 @@ namespace ExcelHost
         private void ShowActiveSheet()
         {
             _shownSheet = Sheet;
-            foreach (ToolStripButton tab in _tabs.Items)
-                tab.Checked = tab.Tag == _shownSheet;
+            foreach (Label tab in _tabs.Controls)
+                tab.BackColor = tab.Tag == _shownSheet ? Color.White : SystemColors.Control;
             ShowSelection(_shownSheet.Selection);
             _grid.Invalidate();
         }

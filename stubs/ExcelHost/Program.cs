@@ -3,6 +3,7 @@
 // startup, MainRibbon) and shows the host window. It holds none of the add-in's own logic.
 using System;
 using System.IO;
+using System.Threading;
 using FormulaTracerVSTO;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -25,7 +26,16 @@ namespace ExcelHost
             var addIn = new ThisAddIn(app);
             addIn.ThisAddIn_Startup(addIn, EventArgs.Empty);
 
-            System.Windows.Forms.Application.Run(new HostWindow(app, new MainRibbon()));
+            // Excel hands every key of the add-in's windows to their handlers, Alt+arrows among
+            // them. Mono's Application.Run takes Alt+arrows for dialog navigation before that, so
+            // the host pumps the messages itself.
+            var window = new HostWindow(app, new MainRibbon());
+            window.Show();
+            while (!window.IsDisposed)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
+            }
         }
     }
 }
