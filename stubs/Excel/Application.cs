@@ -95,15 +95,12 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Workbooks : IEnumerable<Workbook>
+    public class Workbooks
     {
         private readonly Application _app;
         private readonly List<Workbook> _books = new List<Workbook>();
 
         internal Workbooks(Application app) { _app = app; }
-
-        public int Count => _books.Count;
-        public Workbook this[object Index] => Index is string s ? _books.Find(b => b.Name == s) : _books[Convert.ToInt32(Index) - 1];
 
         /// <summary>A new book with one sheet, Sheet1, made active.</summary>
         public Workbook Add(object Template = null)
@@ -125,8 +122,5 @@ namespace Microsoft.Office.Interop.Excel
             _app.ActiveWorkbook = book;
             return book;
         }
-
-        public IEnumerator<Workbook> GetEnumerator() => _books.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -215,7 +215,7 @@ namespace Microsoft.Office.Interop.Excel
                 string name = Worksheet.Parent.NameOf(this);
                 if (name == null)
                     throw new COMException("Application-defined or object-defined error", ErrorHResult);
-                return new DefinedName(name, this);
+                return new DefinedName(name);
             }
         }
 
@@ -422,13 +422,8 @@ namespace Microsoft.Office.Interop.Excel
     /// <summary>A defined name, as Range.Name gives it.</summary>
     public class DefinedName
     {
-        internal DefinedName(string name, Range refersToRange)
-        {
-            Name = name;
-            RefersToRange = refersToRange;
-        }
+        internal DefinedName(string name) { Name = name; }
 
         public string Name { get; }
-        public Range RefersToRange { get; }
     }
 }
