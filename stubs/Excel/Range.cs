@@ -182,21 +182,7 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public object FormulaR1C1
-        {
-            get => First.HasFormula ? "=" + First.FormulaR1C1 : ConstantText(First);
-            set
-            {
-                foreach (var cell in XlCells())
-                {
-                    string text = Convert.ToString(value, CultureInfo.InvariantCulture);
-                    if (text != null && text.StartsWith("="))
-                        cell.FormulaR1C1 = text.Substring(1);
-                    else
-                        SetContent(cell, value);
-                }
-            }
-        }
+        public object FormulaR1C1 => First.HasFormula ? "=" + First.FormulaR1C1 : ConstantText(First);
 
         public object HasFormula
         {
