@@ -3,7 +3,7 @@
 // startup, MainRibbon) and shows the host window. It holds none of the add-in's own logic.
 using System;
 using System.IO;
-using System.Threading;
+using System.Windows.Forms;
 using FormulaTracerVSTO;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -26,16 +26,27 @@ namespace ExcelHost
             var addIn = new ThisAddIn(app);
             addIn.ThisAddIn_Startup(addIn, EventArgs.Empty);
 
-            // Excel hands every key of the add-in's windows to their handlers, Alt+arrows among
-            // them. Mono's Application.Run takes Alt+arrows for dialog navigation before that, so
-            // the host pumps the messages itself.
-            var window = new HostWindow(app, new MainRibbon());
-            window.Show();
-            while (!window.IsDisposed)
-            {
-                System.Windows.Forms.Application.DoEvents();
-                Thread.Sleep(10);
-            }
+            System.Windows.Forms.Application.AddMessageFilter(new AltArrowFilter());
+            System.Windows.Forms.Application.Run(new HostWindow(app, new MainRibbon()));
+        }
+    }
+
+    /// <summary>
+    /// Excel hands Alt+Left/Right to the add-in's windows; Mono's Application.Run would take them
+    /// for dialog navigation first, so they go straight to the focused control.
+    /// </summary>
+    internal class AltArrowFilter : IMessageFilter
+    {
+        private const int WM_SYSKEYDOWN = 0x104;
+
+        public bool PreFilterMessage(ref Message m)
+        {
+            var key = (Keys)m.WParam.ToInt32();
+            var control = Control.FromHandle(m.HWnd);
+            if (m.Msg != WM_SYSKEYDOWN || (key != Keys.Left && key != Keys.Right) || control == null)
+                return false;
+            control.WindowTarget.OnMessage(ref m);
+            return true;
         }
     }
 }
