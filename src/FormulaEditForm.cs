@@ -1760,7 +1760,10 @@ namespace FormulaTracerVSTO
             if (e.KeyCode == Keys.Return && !e.Shift)
             {
                 e.Handled = true; // suppress default Enter behavior for multiline
-                this.SaveFormula();
+                e.SuppressKeyPress = true;
+                // Saved once the key is done, so its character is dropped even when the save
+                // opens a message box (whose loop would otherwise hand the character to the box).
+                this.BeginInvoke((Action)this.SaveFormula);
                 return;
             }
 

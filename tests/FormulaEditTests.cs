@@ -161,11 +161,12 @@ namespace Tests
         {
             var (form, box) = OpenEditor("B1");
             SetText(box, "=SUM(A1", 7);
-            var messages = AnsweringDialogs(() => Find<Button>(form, "btnSave").PerformClick(), d => d.Close());
+            var messages = AnsweringDialogs(() => Keys(box, "Return"), d => d.Close());
 
             Assert.Single(messages);
             Assert.StartsWith("Failed to set formula", messages[0]);
             Assert.False(form.IsDisposed);
+            Assert.Equal("=SUM(A1", box.Text);
             form.Close();
             Pump();
             Assert.Equal("=A1*2", _sheet.get_Range("B1").Formula);
