@@ -1761,8 +1761,7 @@ namespace FormulaTracerVSTO
             {
                 e.Handled = true; // suppress default Enter behavior for multiline
                 e.SuppressKeyPress = true;
-                // Saved once the key is done, so its character is dropped even when the save
-                // opens a message box (whose loop would otherwise hand the character to the box).
+                // Saved after the key is done: a refusal's message box would hand its character to the box.
                 this.BeginInvoke((Action)this.SaveFormula);
                 return;
             }
