@@ -2326,7 +2326,8 @@ namespace FormulaTracerVSTO
                     _app = Globals.ThisAddIn.Application;
                 }
 
-                object rawResult = _app.Evaluate(formula);
+                // Plain references belong to the edited cell's sheet, whichever sheet is active.
+                object rawResult = _targetCell.Worksheet.Evaluate(formula);
 
                 // If it's a Range, fetch the underlying value
                 if (rawResult is Excel.Range r)

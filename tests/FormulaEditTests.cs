@@ -187,6 +187,11 @@ namespace Tests
             check.PerformClick();
             Assert.Equal("Error: #DIV/0!", preview.Text);
 
+            Keys(box, "F2", "ctrl+Next");   // another sheet active: references stay on the edited cell's
+            SetText(box, "=A1*B2", 6);
+            check.PerformClick();
+            Assert.Equal("35", preview.Text);
+
             SetText(box, "", 0);
             check.PerformClick();
             Assert.Equal("(formula is empty)", preview.Text);

@@ -54,18 +54,20 @@ namespace Microsoft.Office.Interop.Excel
         /// A reference, a sheet-qualified reference or a defined name gives a Range; any other
         /// expression is evaluated on the active sheet and gives its value or Excel's error code.
         /// </summary>
-        public dynamic Evaluate(object Name)
+        public dynamic Evaluate(object Name) => EvaluateOn(ActiveWorkbook?.ActiveSheet, Name);
+
+        /// <summary>Evaluate with plain references on the given sheet (Worksheet.Evaluate).</summary>
+        internal static dynamic EvaluateOn(Worksheet sheet, object Name)
         {
             string text = Convert.ToString(Name)?.Trim() ?? "";
             if (text.StartsWith("="))
                 text = text.Substring(1).Trim();
-            Worksheet active = ActiveSheet;
-            var range = ResolveReference(text, active);
+            var range = ResolveReference(text, sheet);
             if (range != null)
                 return range;
             try
             {
-                return Range.ToExcelValue(active.Xl.Evaluate(text));
+                return Range.ToExcelValue(sheet.Xl.Evaluate(text));
             }
             catch (Exception ex)
             {

@@ -165,6 +165,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Select(object Replace = null) => Activate();
 
+        public dynamic Evaluate(object Name) => Excel.Application.EvaluateOn(this, Name);
+
         public void ClearArrows()
         {
             PrecedentArrows.Clear();
