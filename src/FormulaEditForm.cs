@@ -732,12 +732,6 @@ namespace FormulaTracerVSTO
             if (_targetCell == null || _app == null)
                 return;
 
-            // While this is set, ActiveWorkbook_SheetSelectionChange ignores the selection changes
-            // made below. The token is then written once, by UpdatePointTokenWithRange, and not a
-            // second time by the event.
-            this._isArrowMoving = true;
-
-
             bool extending = e.Shift;
             bool wantEnd = (Control.ModifierKeys & Keys.Control) == Keys.Control;
 
@@ -856,6 +850,11 @@ namespace FormulaTracerVSTO
                     }
                 }
             }
+
+            // While this is set, ActiveWorkbook_SheetSelectionChange ignores the selection changes
+            // made below. The token is then written once, by UpdatePointTokenWithRange, and not a
+            // second time by the event.
+            this._isArrowMoving = true;
 
             // Offset or End past the sheet edge throws, e.g. Up from row 1. The catch then leaves
             // the token and the selection as they were.
@@ -1272,6 +1271,8 @@ namespace FormulaTracerVSTO
                 // Move focus to the worksheet
                 _targetCell.Worksheet.Activate();
 
+                // Set like an arrow's move, so point mode writes no reference to the edited cell.
+                this._isArrowMoving = true;
                 _targetCell.Select();
                 this.Activate();
                 this.rtbFormula.Focus();
@@ -1286,6 +1287,7 @@ namespace FormulaTracerVSTO
             {
                 // Clicking this label doesn't break the program
             }
+            this._isArrowMoving = false;
 
         }
 
@@ -1656,12 +1658,6 @@ namespace FormulaTracerVSTO
 
                     if (addr == null)
                     {
-                        if (wasPointMode)
-                        {
-                            // With nothing to jump to, point mode is switched back on, this time
-                            // with the title refreshed.
-                            this.TogglePointMode(false);
-                        }
                         // When moving left past the first reference, select the edited cell again.
                         if (e.KeyCode == Keys.Left)
                         {
@@ -1673,6 +1669,12 @@ namespace FormulaTracerVSTO
                                 this._targetCell.Select();
                             }
                             catch { }
+                        }
+                        if (wasPointMode)
+                        {
+                            // With nothing to jump to, point mode is switched back on, this time
+                            // with the title refreshed, after the selection above.
+                            this.TogglePointMode(false);
                         }
                         return;
                     }
@@ -2737,7 +2739,8 @@ namespace FormulaTracerVSTO
                 return;
             }
 
-            // Selections made by HandlePointModeArrow are written there already.
+            // Selections made by HandlePointModeArrow are written there already, and going back
+            // to the edited cell writes none.
             if (_isArrowMoving == true) // Processed by HandlePointModeArrow as well
             {
                 return;
@@ -2754,6 +2757,9 @@ namespace FormulaTracerVSTO
 
 
             UpdatePointTokenWithRange(Target);
+            // The next arrow moves on from the selected cell.
+            _currentPointRange = Target;
+            _pointAnchorRange = this.newActive = Target.Cells[1, 1] as Excel.Range;
 
 
             _isHandlingSelectionChange = false;

@@ -123,6 +123,23 @@ namespace Tests
             TypeText(box, "+");
             Keys(box, "ctrl+Next", "Down");
             Assert.Equal("=Rate+'Data 2'!A2", box.Text);
+
+            _sheet.get_Range("B2").Select();   // a cell selected in Excel
+            Keys(box, "Down");   // moves on from that cell
+            Assert.Equal("=Rate+B3", box.Text);
+        }
+
+        [Fact]
+        public void Going_back_to_the_edited_cell_in_point_mode_writes_no_reference()
+        {
+            var (form, box) = OpenEditor("D4");
+            Keys(box, "F2", "alt+Left");   // no reference before the caret
+            Assert.Equal("=", box.Text);
+            Assert.Equal("D4", _app.ActiveCell.get_Address(false, false));
+
+            Keys(box, "End", "Right", "alt+0");
+            Assert.Equal("=E4", box.Text);
+            Assert.Equal("D4", _app.ActiveCell.get_Address(false, false));
         }
 
         [Fact]
