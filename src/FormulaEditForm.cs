@@ -313,10 +313,10 @@ namespace FormulaTracerVSTO
             for (int i = _addressInfos.Count - 1; i >= 0; i--)   // Reverse order
             {
                 var addr = _addressInfos[i];
-                // Entries must end strictly before the caret, so the entry the caret starts (after
-                // a jump the caret is its start) is skipped. With a2 selected at 4 in =a1+a2+a3,
-                // a1, ending at 3, is chosen.
-                if (addr.start + addr.length < charIndex) // charIndex - 1 is the first position before the current caret
+                // Entries must end at or before the caret, so the entry the caret starts (after a
+                // jump the caret is its start) is skipped. With a2 selected at 4 in =a1+a2+a3,
+                // a1, ending at 3, is chosen; with the caret at the end, a3.
+                if (addr.start + addr.length <= charIndex) // charIndex - 1 is the first position before the current caret
                 {
                     if (hits.Count == 0)
                     {
@@ -1547,7 +1547,13 @@ namespace FormulaTracerVSTO
 
                 // The active sheet is the base, not the edited cell's sheet, so repeated presses
                 // keep walking. The first and last worksheet are hard stops.
-                int active = baseSheet.Index;
+                // Index counts chart sheets too, so the position is taken among the worksheets.
+                int active = 0;
+                foreach (Excel.Worksheet ws in wb.Worksheets)
+                {
+                    active++;
+                    if (ws.Name == baseSheet.Name) break;
+                }
                 int targetIndex = movePrev ? active - 1 : active + 1;
 
                 if (targetIndex < 1 || targetIndex > wb.Worksheets.Count)
