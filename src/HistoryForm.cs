@@ -202,7 +202,12 @@ namespace FormulaTracerVSTO
                 lvi.UseItemStyleForSubItems = true;
                 lvi.BackColor = cellBack;
                 lvi.ForeColor = cellFore;
+                // A font made here by an earlier refresh is released once replaced; the list's
+                // and the default font are not.
+                System.Drawing.Font oldFont = lvi.Font;
                 lvi.Font = cellFont;
+                if (oldFont != cellFont && oldFont != listBookmarks.Font && oldFont != DefaultFont)
+                    oldFont.Dispose();
             }
             catch { }
         }
@@ -345,7 +350,7 @@ namespace FormulaTracerVSTO
                 e.SuppressKeyPress = true;
             }
             // A plain A with no modifier adds the current selection.
-            if (e.KeyCode == Keys.A)
+            if (e.KeyCode == Keys.A && e.Modifiers == Keys.None)
             {
                 itemAdd();
             }
@@ -457,6 +462,9 @@ namespace FormulaTracerVSTO
             {
                 components.Dispose();
             }
+            // The refresh stops with the form.
+            if (disposing)
+                _updateTimer.Dispose();
             base.Dispose(disposing);
         }
 
