@@ -75,7 +75,7 @@ namespace FormulaTracerVSTO
         /// </summary>
         private List<PrecedentInfo> GetDependentsFromCell(Excel.Range targetCell)
         {
-            var _dependents = new List<PrecedentInfo>();
+            var dependents = new List<PrecedentInfo>();
             Excel.Application app = Globals.ThisAddIn.Application;
 
             Excel.Range originalCell = targetCell;
@@ -95,13 +95,13 @@ namespace FormulaTracerVSTO
                 {
                     originalCell.ShowDependents(Type.Missing);
                 }
-                catch (System.Runtime.InteropServices.COMException ex) when (ex.ErrorCode == -2146827284) // 0x800A03EC
+                catch (COMException ex) when (ex.ErrorCode == -2146827284) // 0x800A03EC
                 {
-                    return _dependents;
+                    return dependents;
                 }
 
                 int currentLevel = 1;
-                bool foundDependentAtLevel;
+                bool noDependentAtLevel;
 
                 while (true)
                 {
@@ -112,7 +112,7 @@ namespace FormulaTracerVSTO
                     int currentIndex = 1;
                     // Stays true only if no dependent is recorded at this level. In that case the
                     // outer loop stops.
-                    foundDependentAtLevel = true;
+                    noDependentAtLevel = true;
 
                     while (true)
                     {
@@ -130,7 +130,7 @@ namespace FormulaTracerVSTO
                             // arrows. An index past the last arrow throws, which ends the level.
                             app.ActiveCell.NavigateArrow(false, currentLevel, currentIndex);
                         }
-                        catch (System.Runtime.InteropServices.COMException)
+                        catch (COMException)
                         {
                             // Out of range - no more arrows at this level
                             break;
@@ -149,7 +149,7 @@ namespace FormulaTracerVSTO
                         if (string.Equals(origIdentifierAddress, arrowIdentifierAddress, StringComparison.OrdinalIgnoreCase))
                             break;
 
-                        foundDependentAtLevel = false;
+                        noDependentAtLevel = false;
 
                         string sheetName = activeArrowRange.Worksheet.Name;
                         string cellAddress = activeArrowRange.get_Address(false, false, Excel.XlReferenceStyle.xlA1);
@@ -163,7 +163,7 @@ namespace FormulaTracerVSTO
                         // Reading Name throws when no name is defined, so the name stays empty.
                         try { cellName = activeArrowRange.Name?.Name ?? ""; } catch { }
 
-                        _dependents.Add(new PrecedentInfo
+                        dependents.Add(new PrecedentInfo
                         {
                             Sheet = sheetName,
                             Cell = cellAddress,
@@ -180,7 +180,7 @@ namespace FormulaTracerVSTO
                     if (_cancelScan)
                         break;
 
-                    if (foundDependentAtLevel)
+                    if (noDependentAtLevel)
                         break;
 
                     currentLevel++;
@@ -197,7 +197,7 @@ namespace FormulaTracerVSTO
                 app.ScreenUpdating = originalScreenUpdating;
             }
 
-            return _dependents;
+            return dependents;
         }
     }
 }
