@@ -48,7 +48,7 @@ namespace FormulaTracerVSTO
                 {
                     RowRangeAddress = Address(first, last),
                     HasErrors = hasErrors,
-                    InconsitencyCount = hasErrors ? groups.Count : 0,
+                    InconsistencyCount = hasErrors ? groups.Count : 0,
                     Inconsistencies = hasErrors ? groups : new List<InconsistencyGroup>()
                 });
             }

@@ -116,15 +116,15 @@ namespace FormulaTracerVSTO
                 DisplayGroupsForRow((RowCheckResult)listRowResults.Items[0].Tag);
             }
 
-            string tData = "rows";
+            string units = "rows";
             if (isColCheck)
             {
                 Text = "Column Consistency Check";
                 listRowResults.Columns[0].Text = "Column";
-                tData = "columns";
+                units = "columns";
             }
             // Only rows marked inconsistent are counted, not every listed row.
-            lblRows.Text = inconsistentRowCount.ToString() + " inconsistent " + tData + " were found";
+            lblRows.Text = inconsistentRowCount.ToString() + " inconsistent " + units + " were found";
         }
 
         private void DisplayGroupsForRow(RowCheckResult row)
@@ -174,7 +174,7 @@ namespace FormulaTracerVSTO
             }
             // After the loop, patternCount equals the number of distinct formulas. It is written
             // back onto the row.
-            row.InconsitencyCount = patternCount;
+            row.InconsistencyCount = patternCount;
             listGroupResults.EndUpdate();
         }
 

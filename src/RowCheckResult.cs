@@ -10,7 +10,7 @@ namespace FormulaTracerVSTO
     {
         public string RowRangeAddress { get; set; }
         public bool HasErrors { get; set; }
-        public int InconsitencyCount { get; set; }
+        public int InconsistencyCount { get; set; }
         public List<InconsistencyGroup> Inconsistencies { get; set; } = new List<InconsistencyGroup>();
     }
 
