@@ -89,7 +89,7 @@ namespace FormulaTracerVSTO
             if (MainRibbon.ActiveBookmarks.Count == listBookmarks.Items.Count) return;
 
             listBookmarks.Items.Clear();
-            // 2. Iterate stored bookmarks
+            // Iterate stored bookmarks
             foreach (var bm in MainRibbon.ActiveBookmarks)
             {
                 ListViewItem lvi = new ListViewItem(bm.index.ToString());
@@ -102,7 +102,7 @@ namespace FormulaTracerVSTO
                 lvi.SubItems.Add(bm.Note ?? ""); // Note
                 lvi.Tag = bm;
 
-                // 3. Dynamic Formatting (Get Color/Font from Excel)
+                // Dynamic Formatting (Get Color/Font from Excel)
                 UpdateListViewItemFromExcel(lvi, bm);
 
                 listBookmarks.Items.Add(lvi);
@@ -116,7 +116,7 @@ namespace FormulaTracerVSTO
             }
         }
 
-        private Microsoft.Office.Interop.Excel.Range GetRangeForBookmark(BookmarkItem bm)
+        private Range GetRangeForBookmark(BookmarkItem bm)
         {
              try
             {
@@ -145,7 +145,7 @@ namespace FormulaTracerVSTO
 
         private void UpdateListViewItemFromExcel(ListViewItem lvi, BookmarkItem bm)
         {
-            Microsoft.Office.Interop.Excel.Range cell = GetRangeForBookmark(bm);
+            Range cell = GetRangeForBookmark(bm);
             if (cell == null) return;
 
             // Auto Capture Value
@@ -334,10 +334,10 @@ namespace FormulaTracerVSTO
                 BookmarkItem bm = listBookmarks.SelectedItems[0].Tag as BookmarkItem;
                 if (bm != null)
                 {
-                    var item = Prompt.ShowDialog("Add or change bookmark name", "Bookmark Name", bm.Note);
-                    bm.Note = item;
+                    var note = Prompt.ShowDialog("Add or change bookmark name", "Bookmark Name", bm.Note);
+                    bm.Note = note;
                     // Index 5 is the Note column.
-                    listBookmarks.SelectedItems[0].SubItems[5].Text = item;
+                    listBookmarks.SelectedItems[0].SubItems[5].Text = note;
                 }
                 e.Handled = true;
                 e.SuppressKeyPress = true;
@@ -393,9 +393,9 @@ namespace FormulaTracerVSTO
             if (rg == null)
                 return;
             Worksheet ws = rg.Worksheet;
-            string item = "";
+            string cellName = "";
             // Reading Name throws when the range has no defined name; the empty string is kept.
-            try { item = rg.Name?.Name ?? ""; } catch { }
+            try { cellName = rg.Name?.Name ?? ""; } catch { }
             foreach (BookmarkItem bookmark in MainRibbon.ActiveBookmarks)
             {
                 // Duplicates are matched by sheet name plus a relative A1 address without a sheet,
@@ -415,19 +415,19 @@ namespace FormulaTracerVSTO
             // Add to global list
             // Calculate unique index
             int nextindex = 1;
-            int bkc = MainRibbon.ActiveBookmarks.Count;
-            if (bkc > 0)
+            int bookmarkCount = MainRibbon.ActiveBookmarks.Count;
+            if (bookmarkCount > 0)
             {
                 // The next index is the last item's index + 1, not count + 1. From 1,2,3, deleting
                 // 2 gives 4 next; deleting 3 gives 3 again.
-                nextindex = MainRibbon.ActiveBookmarks[bkc - 1].index + 1;
+                nextindex = MainRibbon.ActiveBookmarks[bookmarkCount - 1].index + 1;
             }
 
             BookmarkItem newBookmark = new BookmarkItem
             {
                 WorksheetName = ws.Name,
                 Address = rg.get_Address(RowAbsolute: false, ColumnAbsolute: false, ReferenceStyle: XlReferenceStyle.xlA1, External: false),
-                CellName = item,
+                CellName = cellName,
                 Note = "",
                 index = nextindex
 
@@ -439,7 +439,7 @@ namespace FormulaTracerVSTO
             ListViewItem lvi = new ListViewItem(nextindex.ToString());
             lvi.SubItems.Add(ws.Name);
             lvi.SubItems.Add(newBookmark.Address);
-            lvi.SubItems.Add(item);
+            lvi.SubItems.Add(cellName);
             lvi.SubItems.Add("");
             lvi.SubItems.Add(""); // Note
             lvi.Tag = newBookmark;
