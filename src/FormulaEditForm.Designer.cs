@@ -262,7 +262,7 @@ namespace FormulaTracerVSTO
 
         // Stateful parser
         private bool _isHandlingSelectionChange = false;    // Prevent re-entry while SelectionChange is being processed
-        string temp_text = null;        // While the form is open, if Text doesn't actually change, no processing should happen.
+        string _lastChangedText = null;        // While the form is open, if Text doesn't actually change, no processing should happen.
 
         TextState _initialPointState = null;
     }

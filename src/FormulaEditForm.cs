@@ -1,5 +1,3 @@
-// FormulaEditForm.cs
-
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -138,7 +136,7 @@ namespace FormulaTracerVSTO
         /// </summary>
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            FormulaEditForm_FormClosed();
+            RestoreCellContent();
             RestoreCellHighlight();
             ClearPrecedentArrows();
             _workbook.SheetSelectionChange -= ActiveWorkbook_SheetSelectionChange;
@@ -189,7 +187,7 @@ namespace FormulaTracerVSTO
             }
         }
 
-        private FormulaEditForm.AddressInfo getBestMatchAddress(int charIndex)
+        private AddressInfo getBestMatchAddress(int charIndex)
         {
             if (lastRebuildFormula != rtbFormula.Text)
             {
@@ -234,7 +232,7 @@ namespace FormulaTracerVSTO
             return best;
         }
 
-        private FormulaEditForm.AddressInfo getNextMatchAddress(int charIndex)
+        private AddressInfo getNextMatchAddress(int charIndex)
         {
             if (lastRebuildFormula != rtbFormula.Text)
             {
@@ -297,7 +295,7 @@ namespace FormulaTracerVSTO
         }
 
 
-        private FormulaEditForm.AddressInfo getPreviousMatchAddress(int charIndex)
+        private AddressInfo getPreviousMatchAddress(int charIndex)
         {
             if (lastRebuildFormula != rtbFormula.Text)
             {
@@ -595,7 +593,7 @@ namespace FormulaTracerVSTO
                 ToggleRangeSelectionMode(false);
             }
 
-            temp_text = _Formula;
+            _lastChangedText = _Formula;
 
             lblPreviewResult.Text = "(not checked yet)";
             lblPreviewResult.ForeColor = Color.Black;
@@ -697,7 +695,7 @@ namespace FormulaTracerVSTO
             }
         }
 
-        private void FormulaEditForm_FormClosed()
+        private void RestoreCellContent()
         {
             // From here on, timers and colouring stop touching the box.
             _isClosing = true;
@@ -1361,16 +1359,15 @@ namespace FormulaTracerVSTO
             // (C) Apply the formula without disturbing the user's screen
             try
             {
-                Excel.Application eapp = _app;
                 Excel.Worksheet ws = _targetCell.Worksheet;
 
-                bool isScreenUpdating = eapp.ScreenUpdating;
-                Excel.XlCalculation preCalculation = eapp.Calculation;
+                bool isScreenUpdating = _app.ScreenUpdating;
+                Excel.XlCalculation preCalculation = _app.Calculation;
 
                 // Screen updating and calculation are switched off while the formula and arrows
                 // are written. The finally restores the values they had, even if writing fails.
-                eapp.ScreenUpdating = false;
-                eapp.Calculation = Excel.XlCalculation.xlCalculationManual;
+                _app.ScreenUpdating = false;
+                _app.Calculation = Excel.XlCalculation.xlCalculationManual;
                 try
                 {
                     try
@@ -1388,8 +1385,8 @@ namespace FormulaTracerVSTO
                 }
                 finally
                 {
-                    eapp.Calculation = preCalculation;
-                    eapp.ScreenUpdating = isScreenUpdating;
+                    _app.Calculation = preCalculation;
+                    _app.ScreenUpdating = isScreenUpdating;
                 }
             }
             catch
@@ -1409,8 +1406,7 @@ namespace FormulaTracerVSTO
             if (_targetCell == null)
                 yield break;
 
-            string scriptSheetName = _targetCell.Worksheet.Name;
-            string escapedSheetName = "'" + scriptSheetName.Replace("'", "''") + "'";
+            string escapedSheetName = "'" + _targetCell.Worksheet.Name.Replace("'", "''") + "'";
 
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -1985,13 +1981,13 @@ namespace FormulaTracerVSTO
             {
                 bool found = false;
 
-                for (int _i = this._pointTokenStart + this._pointTokenLength - 1; _i >= this._pointTokenStart; _i--)
+                for (int i = this._pointTokenStart + this._pointTokenLength - 1; i >= this._pointTokenStart; i--)
                 {
 
-                    if (this.rtbFormula.Text.Substring(_i, 1) == "!")
+                    if (this.rtbFormula.Text.Substring(i, 1) == "!")
                     {
                         found = true;
-                        caret = _i + 1;
+                        caret = i + 1;
                         selLen = this._pointTokenLength - (caret - _pointTokenStart);
                         break;
                     }
@@ -2033,27 +2029,27 @@ namespace FormulaTracerVSTO
             int incremental = 0; // Total offset
             for (int i = 0; i < hits.Count; i++)
             {
-                bool initaddress = false;
+                bool shiftFollowing = false;
                 int prestart = incremental;
-                int childcalc = this.ToggleSingleReference(hits[i], incremental, i);
-                incremental += childcalc;
+                int delta = this.ToggleSingleReference(hits[i], incremental, i);
+                incremental += delta;
 
                 // prestart maps an entry's current start back into pre-edit positions, so it can
                 // be compared with the match index. The entry containing the match grows by the
                 // same delta and re-reads its text, and entries after it in the list shift by the
                 // delta.
-                foreach (FormulaEditForm.AddressInfo item in this._addressInfos)
+                foreach (AddressInfo item in this._addressInfos)
                 {
-                    if (initaddress == true)
+                    if (shiftFollowing == true)
                     {
-                        item.start += childcalc;
+                        item.start += delta;
                     }
 
                     if (item.start - prestart <= hits[i].Index && hits[i].Index <= item.start - prestart + item.length)
                     {
-                        item.length += childcalc;
+                        item.length += delta;
                         item.address = rtbFormula.Text.Substring(item.start, item.length); // Store the new address of the updated item
-                        initaddress = true;
+                        shiftFollowing = true;
                     }
                 }
             }
@@ -2082,10 +2078,10 @@ namespace FormulaTracerVSTO
         /// Returns the change in length, or 0 when the text is unchanged and nothing is written.
         /// incremental turns the pre-edit match index into the current position.
         /// </summary>
-        private int ToggleSingleReference(Match hit, int incremental, int j)
+        private int ToggleSingleReference(Match hit, int incremental, int hitIndex)
         {
             string oldText = hit.Value;
-            string newText = ToggleAbsoluteReference(oldText, j);
+            string newText = ToggleAbsoluteReference(oldText, hitIndex);
             if (newText == oldText) return 0;
 
             rtbFormula.SelectionStart = hit.Index + incremental;
@@ -2096,7 +2092,7 @@ namespace FormulaTracerVSTO
 
         }
 
-        private string ToggleAbsoluteReference(string refText, int j)
+        private string ToggleAbsoluteReference(string refText, int hitIndex)
         {
             // Format: [$]Col[$]Row
             var colrow = Regex.Match(refText,
@@ -2114,7 +2110,7 @@ namespace FormulaTracerVSTO
             // $A1 → A1 and records it in lasttogglegroup. Later references in the same press take
             // that state instead of stepping from their own, so all end alike: $A$1:B2 becomes
             // A$1:B$2.
-            if (j == 0) // New selection (reset lasttogglegroup)
+            if (hitIndex == 0) // New selection (reset lasttogglegroup)
             {
                 if (!colAbs && !rowAbs)
                 {
@@ -2422,7 +2418,7 @@ namespace FormulaTracerVSTO
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            FormulaEditForm_FormClosed();
+            RestoreCellContent();
             this.FocusTargetCell();
             DialogResult = DialogResult.Cancel;
             Close();
@@ -2440,7 +2436,7 @@ namespace FormulaTracerVSTO
                 _isClosing = true;
                 this.ToggleRangeSelectionMode(false);
                 _hasActivePointToken = false;
-                FormulaEditForm_FormClosed();
+                RestoreCellContent();
                 this.FocusTargetCell();
                 this.Close();
             }
@@ -2616,9 +2612,9 @@ namespace FormulaTracerVSTO
                                     // ')' uses (depth + 1) + 3, which is the same index, so both
                                     // brackets of a pair match. With six colours, a pair at depth
                                     // 1 gets index 5 on both sides.
-                                    Color lv = this.ParenColors[(depth + 4) % this.ParenColors.Length];
+                                    Color openColor = this.ParenColors[(depth + 4) % this.ParenColors.Length];
 
-                                    this.ApplyColorKeepCaret(lv, this.current, 1);
+                                    this.ApplyColorKeepCaret(openColor, this.current, 1);
 
                                     // nStart is dropped here, not flushed. A function name just
                                     // before '(' keeps its colour but is never added to
@@ -2640,10 +2636,10 @@ namespace FormulaTracerVSTO
                             // registered.
                             case ')':
                                 {
-                                    Color rv = this.ParenColors[(depth + 3) % this.ParenColors.Length];
+                                    Color closeColor = this.ParenColors[(depth + 3) % this.ParenColors.Length];
 
                                     rtbFormula.Select(this.current, 1);
-                                    rtbFormula.SelectionColor = rv;
+                                    rtbFormula.SelectionColor = closeColor;
 
                                     this.ItemAddCheck(formula, depth);
                                     return;
@@ -2653,9 +2649,9 @@ namespace FormulaTracerVSTO
                                 if (this.nStart == -1)
                                     this.nStart = this.current;
 
-                                Color v0 = this.ParenColors[(depth + 4) % this.ParenColors.Length];
+                                Color tokenColor = this.ParenColors[(depth + 4) % this.ParenColors.Length];
 
-                                this.ApplyColorKeepCaret(v0, this.current, 1);
+                                this.ApplyColorKeepCaret(tokenColor, this.current, 1);
 
                                 this.current++;
 
@@ -2700,8 +2696,8 @@ namespace FormulaTracerVSTO
 
             this._addressInfos.Add(new AddressInfo { start = start, length = length, address = content });
 
-            Color val = this.ParenColors[(depth + 4) % this.ParenColors.Length];
-            ApplyColorKeepCaret(val, start, length);
+            Color leafColor = this.ParenColors[(depth + 4) % this.ParenColors.Length];
+            ApplyColorKeepCaret(leafColor, start, length);
 
 
         }
@@ -2774,17 +2770,17 @@ namespace FormulaTracerVSTO
         {
 
             // Only allow Text changed when Text has actually changed
-            if (this.temp_text == this.rtbFormula.Text)
+            if (this._lastChangedText == this.rtbFormula.Text)
             {
                 return;
             }
 
-            this.temp_text = this.rtbFormula.Text;
+            this._lastChangedText = this.rtbFormula.Text;
 
             if (this.isOpening == true) return;
             if (this._isClosing == true) return;
 
-            if ((this._lastUndoText == null) || (this._lastUndoText.Equals(this.temp_text)==false))
+            if ((this._lastUndoText == null) || (this._lastUndoText.Equals(this._lastChangedText)==false))
             {
                 // The state captured before the change is pushed, and the new state becomes
                 // current. A new edit also empties the redo stack.
