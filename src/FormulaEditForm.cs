@@ -439,9 +439,8 @@ namespace FormulaTracerVSTO
 
                 // The sheet is selected and activated before the cell for the same reason: a cell
                 // on an inactive sheet cannot be selected.
-                var ws = (Excel._Worksheet)_targetCell.Worksheet;
-                object before = System.Type.Missing;
-                ws.Select(before);
+                var ws = _targetCell.Worksheet;
+                ws.Select(Type.Missing);
                 ws.Activate();
 
                 _targetCell.Select();
@@ -456,8 +455,6 @@ namespace FormulaTracerVSTO
 
             try
             {
-                // Get the workbook of the target cell
-                var wb = _targetCell.Worksheet.Parent;
                 string addr = token.Trim();
 
                 if (string.IsNullOrEmpty(addr))
@@ -478,22 +475,6 @@ namespace FormulaTracerVSTO
                     return;
                 }
 
-                // Find the last '!' that indicates a sheet qualifier
-                int bang = -1;
-                for (int i = addr.Length - 1; i >= 0; i--)
-                {
-                    char c = addr[i];
-                    if (c == '\'')
-                    {   // Stop at the quote that closes a quoted sheet name
-                        break;
-                    }
-                    if (c == '!')
-                    {
-                        bang = i;
-                        break;
-                    }
-                }
-
                 Excel.Range dest = null;
 
                 // Only use Evaluate for other forms (Name, Table1[Col1], R1C1-style references, etc.)
@@ -505,7 +486,7 @@ namespace FormulaTracerVSTO
                     // unqualified reference like B2 on that sheet rather than on whatever sheet
                     // was active.
                     _targetCell.Worksheet.Activate();
-                    ((Excel._Worksheet)_targetCell.Worksheet).Select();
+                    _targetCell.Worksheet.Select();
 
                     // Evaluate also resolves names, table references and sheet-qualified text. A
                     // result that is not a range leaves dest null, and the next line throws into
@@ -516,7 +497,7 @@ namespace FormulaTracerVSTO
                     // dest's sheet is activated before the cell is selected, because a cell on an
                     // inactive sheet cannot be selected.
                     ws.Activate();
-                    ((Excel._Worksheet)ws).Select();
+                    ws.Select();
 
                     dest.Select();
                 }
@@ -621,7 +602,6 @@ namespace FormulaTracerVSTO
 
             ColorizeFormulaSyntax();
 
-            int len = rtbFormula.Text.Length;
             if (rtbFormula.Text == "=")
             {
                 this.rtbFormula.SelectionStart = 1;
@@ -675,16 +655,9 @@ namespace FormulaTracerVSTO
             try
             {
                 Excel.Worksheet ws = _targetCell.Worksheet;
-                Excel.Application app = _targetCell.Application;
 
                 ws.Activate();
                 _targetCell.Select();
-                bool hasFormula = false;
-                try
-                {
-                    hasFormula = (bool)_targetCell.HasFormula;
-                }
-                catch { }
 
                 this.Activate();
                 this.rtbFormula.Focus();
@@ -1600,10 +1573,7 @@ namespace FormulaTracerVSTO
                     e.SuppressKeyPress = true;
 
                     // Both keys go to HandlePointModeArrow, which reads the key code itself.
-                    if (e.KeyCode == Keys.PageUp)
-                        HandlePointModeArrow(e);
-                    if (e.KeyCode == Keys.PageDown)
-                        HandlePointModeArrow(e);
+                    HandlePointModeArrow(e);
 
                     return;
                 }
@@ -1666,7 +1636,7 @@ namespace FormulaTracerVSTO
                             this.rtbFormula.Select(0, 0);
                             try
                             {
-                                ((Excel._Worksheet)this._targetCell.Worksheet).Select(Type.Missing);
+                                this._targetCell.Worksheet.Select(Type.Missing);
                                 this._targetCell.Worksheet.Activate();
                                 this._targetCell.Select();
                             }
@@ -1929,7 +1899,7 @@ namespace FormulaTracerVSTO
             // key changes the text. Capture is skipped while point mode is writing.
             if (_isPointEditUpdatingText == false)
                 this._currentState = this.CaptureState();
-            if (e.KeyChar != Convert.ToChar(":"))
+            if (e.KeyChar != ':')
             {
                 return;
             }
@@ -2254,7 +2224,6 @@ namespace FormulaTracerVSTO
             AddressInfo best = this.getBestMatchAddress(this.rtbFormula.SelectionStart);
             int start = 0;
             int lenoriginal = 0;
-            string formula = rtbFormula.Text;
 
             if (best != null)
             {
@@ -2267,20 +2236,11 @@ namespace FormulaTracerVSTO
                 lenoriginal = rtbFormula.SelectionLength;
 
             }
-            formula = rtbFormula.Text;
             rtbFormula.Select(start, lenoriginal);
             rtbFormula.SelectedText = text;
 
-            if (_isPointMode)
-            {
-                rtbFormula.SelectionStart = start + text.Length;
-                rtbFormula.Select(start + text.Length, 0);
-            }
-            else
-            {
-                rtbFormula.SelectionStart = start + text.Length;
-                rtbFormula.Select(start + text.Length, 0);
-            }
+            rtbFormula.SelectionStart = start + text.Length;
+            rtbFormula.Select(start + text.Length, 0);
 
         }
 
@@ -2857,9 +2817,9 @@ namespace FormulaTracerVSTO
                 foreach (var idx in _edgeIndices)
                 {
                     var lb = b[idx];
-                    lb.LineStyle = (object)Excel.XlLineStyle.xlContinuous;
-                    lb.Weight = (object)Excel.XlBorderWeight.xlThick;
-                    lb.Color = (object)ColorTranslator.ToOle(System.Drawing.Color.Orange);               // Late-binding requires cast.
+                    lb.LineStyle = Excel.XlLineStyle.xlContinuous;
+                    lb.Weight = Excel.XlBorderWeight.xlThick;
+                    lb.Color = ColorTranslator.ToOle(System.Drawing.Color.Orange);
                 }
 
                 _highlightApplied = true;
