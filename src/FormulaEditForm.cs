@@ -2056,7 +2056,11 @@ namespace FormulaTracerVSTO
 
             rtbFormula.SelectionStart = hit.Index + incremental;
             rtbFormula.SelectionLength = hit.Length;
+            Color color = rtbFormula.SelectionColor;
             rtbFormula.SelectedText = newText;
+            // The new text keeps the old reference's colour
+            rtbFormula.Select(hit.Index + incremental, newText.Length);
+            rtbFormula.SelectionColor = color;
 
             return newText.Length - oldText.Length;
 

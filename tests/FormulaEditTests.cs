@@ -93,6 +93,12 @@ namespace Tests
                 seen.Add(box.Text);
             }
             Assert.Equal(new[] { "=SUM($A$1:$B$2)", "=SUM(A$1:B$2)", "=SUM($A1:$B2)", "=SUM(A1:B2)" }, seen);
+
+            SetText(box, "=A1+B1", 6);   // the reference that ends the formula
+            Keys(box, "F4", "F4");
+            using (var shot = new Bitmap(box.Width, box.Height))
+                box.DrawToBitmap(shot, box.ClientRectangle);   // paints as the screen does
+            Assert.Equal("=A1+B$1", box.Text);
         }
 
         [Fact]
